@@ -30,13 +30,13 @@ namespace Agilent.SA.XRay.Tests
             return events.Select(info => info.GetType()).ToArray();
         }
 
-        private static XRayCore Reopen(Action<Stream> save)
+        private static XRayCore Reopen(Action<Stream> save, XRayCore core = null)
         {
             using (MemoryStream stream = new MemoryStream())
             {
                 save(stream);
                 stream.Position = 0;
-                XRayCore core = new XRayCore();
+                core = core ?? new XRayCore();
                 core.OpenFile(stream);
                 return core;
             }
@@ -126,14 +126,9 @@ namespace Agilent.SA.XRay.Tests
             Assert.NotEqual(default(DateTime), opened.RecordingProperty.Saved);
             Assert.False(opened.RecordingProperty.Dirty);
             Assert.NotNull(opened.SgSetup);
-        }
 
-        [Fact]
-        public void SaveAsWithoutPropertyOrSetupMakesAPropertyAndOpensWithNoSetup()
-        {
-            XRayCore core = Record(new XRayCore(), new UserEventInfo());
-
-            XRayCore opened = Reopen(core.SaveAs);
+            // Opened into a core that holds a setup.
+            Reopen(Record(new XRayCore(), new UserEventInfo()).SaveAs, opened);
             Assert.Equal("", opened.RecordingProperty.HostName);
             Assert.Null(opened.SgSetup);
         }
