@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 using Agilent.SA.InstInterfaces;
 using Xunit;
@@ -143,17 +144,22 @@ namespace Agilent.SA.XRay.Tests
             Assert.Equal(new[] { typeof(StateEventInfo), typeof(PhysicsEventInfo) }, Kinds(opened.EventList));
             Assert.False(opened.RecordingProperty.Dirty);
             Assert.True(core.IsDirty);
+
+            // Saved after the properties were cleared.
+            core.ClearEvents(true);
+            Assert.Single(Reopen(Record(core, new StateEventInfo()).SaveOnlyStateAndPhysicsEvents).EventList);
         }
 
         [Fact]
         public void OpenFileReadsTheOlderFormats()
         {
             BinaryFormatter bf = new BinaryFormatter();
-            XRayCore bare = Reopen(stream => bf.Serialize(stream, new List<XRayEventInfo>(AllKinds())));
+            XRayCore bare = Reopen(stream => bf.Serialize(stream, new List<XRayEventInfo>(AllKinds())), new XRayCore { SgSetup = new SgSetup() });
             Assert.Equal(Kinds(AllKinds()), Kinds(bare.EventList));
             Assert.Equal("---", bare.RecordingProperty.HostName);
             Assert.Equal(DateTime.MinValue, bare.RecordingProperty.Created);
             Assert.False(bare.RecordingProperty.Dirty);
+            Assert.Null(bare.SgSetup);
 
             List<byte[]> serialized = new List<byte[]>();
             foreach (XRayEventInfo info in AllKinds())
@@ -167,6 +173,10 @@ namespace Agilent.SA.XRay.Tests
             dic.Add("RecordingProperty", new RecordingProperty("host", DateTime.Now, false));
             XRayCore bytes = Reopen(stream => bf.Serialize(stream, dic));
             Assert.Equal(Kinds(AllKinds()), Kinds(bytes.EventList));
+
+            // A file may hold only the types that XRay saves.
+            dic.Add("Version", new Version(1, 0));
+            Assert.Throws<SerializationException>(() => Reopen(stream => bf.Serialize(stream, dic)));
         }
     }
 }

@@ -53,7 +53,7 @@ namespace Agilent.SA.XRay
 
         private System.Reflection.Assembly OnAssemblyResolve(System.Object sender, System.ResolveEventArgs args)
         {
-            string asmName = args.Name.Substring(0, args.Name.IndexOf(","));
+            string asmName = args.Name.Split(',')[0];
             if (asmName == "Agilent.SA.InstInterfaces")
             {
                 Assembly exe = Assembly.GetEntryAssembly();
@@ -157,6 +157,7 @@ namespace Agilent.SA.XRay
         public void OpenFile(Stream stream)
         {
             BinaryFormatter bf = new BinaryFormatter();
+            bf.Binder = new RecordingBinder();
             object obj = bf.Deserialize(stream);
 
             if (obj is List<XRayEventInfo>)
@@ -167,6 +168,7 @@ namespace Agilent.SA.XRay
                 // Create Recorind Property.
                 RecordingProperty = new RecordingProperty("---", DateTime.MinValue, false);
                 RecordingProperty.Dirty = false;
+                SgSetup = null;
             }
             else
             {
@@ -242,6 +244,10 @@ namespace Agilent.SA.XRay
             }
 
             // Add the recording property.
+            if (RecordingProperty == null)
+            {
+                CreateRecordingProperty("", false);
+            }
             RecordingProperty tmpProperty = (RecordingProperty)RecordingProperty.Clone();
             tmpProperty.Saved= DateTime.Now;
             tmpProperty.Dirty = false;
