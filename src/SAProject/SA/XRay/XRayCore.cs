@@ -256,11 +256,11 @@ namespace Agilent.SA.XRay
             Save(stream, tmpEventList, tmpProperty);
         }
 
-        private void Save(Stream stream, System.Collections.Generic.List<XRayEventInfo> eventList, RecordingProperty propoerty)
+        private void Save(Stream stream, System.Collections.Generic.List<XRayEventInfo> eventList, RecordingProperty property)
         {
             Dictionary<string, Object> dic = new Dictionary<string, object>();
             dic.Add(EVENT_LIST, eventList);
-            dic.Add(RECORDING_PROPERTY, propoerty);
+            dic.Add(RECORDING_PROPERTY, property);
             if (SgSetup != null)
             {
                 dic.Add(SG_SETUP, SgSetup);
